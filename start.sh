@@ -4,6 +4,8 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 dotnet build "$here/src" -c Release -o "$PWD/program" -nologo -v q
+"$here/stubs/services.sh" start
+trap '"$here/stubs/services.sh" stop' EXIT
 PATH="$here/stubs:$PATH"
 if [ -z "$DISPLAY" ]; then run="xvfb-run -a"; fi
 $run mono program/EvmeriaTPPSqlRunner.exe "$@"

@@ -997,7 +997,7 @@ namespace SchemaReplacement_TPP
                 string queryString3 = "use edtv2 select 'SUCCESS'";
                 string result3 = "unknown";
                 string desc = "";
-                if (conn.ToLower().Trim().Contains("apollomed")) { desc = desc + "EvmeriaMed"; }
+                if (conn.ToLower().Trim().Contains("evmeriamed")) { desc = desc + "EvmeriaMed"; }
                 if (conn.ToLower().Trim().Contains("sqlexpress")) { desc = desc + "SQLEXPRESS"; }
                 if (conn.ToLower().Trim().Contains("integrated security=")) { desc = desc + " with integrated security."; }
                 if (conn.ToLower().Trim().Contains("password=")) { desc = desc + " with user id and password."; }

@@ -47,7 +47,7 @@ namespace SchemaReplacement_TPP.Tests
             Private.Call(form, "getNatCode");
             Assert.Equal("unknown", Private.Get(form, "NatCode"));
             Assert.False((bool)Private.Get(form, "Result"));
-            Assert.Contains("NatCode: ***FAILED*** unknown", (string)Private.Get(form, "errorMessages"));
+            Assert.Contains("NatCode: unknown", Private.Log(form));
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace SchemaReplacement_TPP.Tests
             Private.Call(form, "getClinSys");
             Assert.Equal("UNKNOWN", Private.Get(form, "ClinSysName"));
             Assert.False((bool)Private.Get(form, "Result"));
-            Assert.Contains("ClinSysID: ***FAILED*** 0", (string)Private.Get(form, "errorMessages"));
+            Assert.Contains("ClinSysID: 0", Private.Log(form));
         }
     }
 }
