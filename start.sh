@@ -4,6 +4,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 dotnet build "$here/src" -c Release -o "$PWD/program" -nologo -v q
+sed -i 's|https://installer-updates.example/|http://127.0.0.1:8765/|' program/EvmeriaTPPSqlRunner.exe.config
 "$here/stubs/services.sh" start
 trap '"$here/stubs/services.sh" stop' EXIT
 PATH="$here/stubs:$PATH"

@@ -147,7 +147,7 @@ namespace SchemaReplacement_TPP
                     Logging("WebServiceN3 result", "WAIT: Will try to connect again in 30 seconds", true, false);
                     Thread.Sleep(30000);
                     Logging("WebServiceN3 result", (numberOfRetries - 1) + " attempt(s) remaining", true, false);
-                    WebServiceResultN3(NatCode, ClinSysID, InstallerVersion, returnMessage, numberOfRetries = numberOfRetries - 1, Result);
+                    WebServiceResultN3(NatCode, ClinSysID, InstallerVersion, InstallMessage, numberOfRetries = numberOfRetries - 1, Result);
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace SchemaReplacement_TPP
 
                 Logging("Version running", Application.ProductVersion, true, false);
 
-                Byte[] download = new WebClient().DownloadData("https://installer-updates.example/IMWebsite/Installers/IMUpdateVersions.txt");
+                Byte[] download = new WebClient().DownloadData(Properties.Settings.Default.IMUpdateVersionsUrl);
                 string downloadedString = Encoding.UTF8.GetString(download);
                 if (downloadedString.Contains("PILOT-" + "EvmeriaTPPSqlRunner:" + Application.ProductVersion))
                 {

@@ -1,7 +1,8 @@
 #!/bin/bash
 # Starts (start) or stops (stop) the services that the program and its tests talk to on this machine:
 # the local PostgreSQL server (real, Debian's; left running) with database im1tpp and the postgres role's
-# password set to the BULKLOADDATABASEPASSWORD that stubs/edtv2.sql stores, and the SQL Server stand-in.
+# password set to the BULKLOADDATABASEPASSWORD that stubs/edtv2.sql stores, the SQL Server stand-in, and the
+# update server and web service stand-in on http://127.0.0.1:8765 (its reports in /tmp/evmeria-tpp-stubs).
 # Used by start.sh and .ci/run.
 here=$(cd "$(dirname "$0")" && pwd)
 run=/tmp/evmeria-tpp-stubs
@@ -12,12 +13,13 @@ start)
         apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
     fi
     read -r version cluster _ < <(pg_lsclusters -h | head -1)
-    pg_ctlcluster "$version" "$cluster" start 2>/dev/null
-    until pg_isready -q -h localhost; do sleep 1; done
+    pg_ctlcluster "$version" "$cluster" start > /dev/null 2>&1
+    for i in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
     password=$(sed -n "s/.*'BULKLOADDATABASEPASSWORD', '\([^']*\)'.*/\1/p" "$here/edtv2.sql")
     echo "ALTER ROLE postgres PASSWORD :'password';" | su postgres -c "psql -q -v password='$password'"
     su postgres -c "createdb im1tpp" 2>/dev/null
     python3 "$here/sqlserver.py" > $run/sqlserver.log 2>&1 & echo $! > $run/sqlserver.pid
+    python3 "$here/webservices.py" --reports $run/reports.txt > $run/webservices.log 2>&1 & echo $! > $run/webservices.pid
     sleep 1
     ;;
 stop)

@@ -29,6 +29,14 @@ namespace SchemaReplacement_TPP.Tests
             return form.GetType().GetMethod(name, Flags).Invoke(form, args);
         }
 
+        // Sets one of the program's application settings in memory, as its .exe.config would.
+        public static void Setting(string name, string value)
+        {
+            Type settings = typeof(SchemaReplacement).Assembly.GetType("SchemaReplacement_TPP.Properties.Settings");
+            var defaults = (System.Configuration.ApplicationSettingsBase)settings.GetProperty("Default", BindingFlags.Static | BindingFlags.Public).GetValue(null);
+            defaults[name] = value;
+        }
+
         public static string Log(object form)
         {
             return ((TextBox)Get(form, "textBoxDetails")).Text;

@@ -22,5 +22,14 @@ namespace SchemaReplacement_TPP.Properties {
                 return ((string)(this["SchemaReplacement_TPP_IMKeyDeliveryN3_IMKeyDeliveryService"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://installer-updates.example/IMWebsite/Installers/IMUpdateVersions.txt")]
+        public string IMUpdateVersionsUrl {
+            get {
+                return ((string)(this["IMUpdateVersionsUrl"]));
+            }
+        }
     }
 }
