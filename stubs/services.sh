@@ -8,6 +8,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 run=/tmp/evmeria-tpp-stubs
 case "$1" in
 start)
+    "$0" stop
     mkdir -p $run
     if ! command -v pg_lsclusters >/dev/null; then
         apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
