@@ -4,8 +4,8 @@
 Answers the SQL Server Browser lookup (UDP 1434) for one named instance and serves TDS 7.4 on one TCP port:
 PRELOGIN (no encryption), LOGIN7 for `sa` with the password it is started with (integrated security and
 wrong passwords are refused as login failures), SQL batches and sp_executesql calls with NVARCHAR and INT
-parameters, which run for real on SQLite holding the
-database EDTV2, made fresh at each start from stubs/edtv2.sql. Only the T-SQL that the program's batches
+parameters, which run for real on SQLite holding the database EDTV2, made fresh at each start from
+stubs/edtv2.sql. Only the T-SQL that the program's batches
 use is rewritten for SQLite: USE db, [db].[dbo]. prefixes, TOP n, isnull, statements with no separator.
 Every result goes back as NVARCHAR columns; a failing statement goes back as an ERROR token.
 """
@@ -46,8 +46,19 @@ def tokenize(sql):
     return re.findall(r"'(?:[^']|'')*'|\[[^\]]*\]|[@\w]+|\S", sql)
 
 
-def name(tok):
-    return tok.strip("[]").lower()
+def database(tok):
+    """The database that a USE or a [db].[dbo]. prefix names, upper-cased; an unknown one is an error."""
+    name = tok.strip("[]").lower()
+    if name not in DATABASES:
+        raise sqlite3.OperationalError("Database '%s' does not exist. Make sure that the name is entered correctly." % name)
+    return name.upper()
+
+
+def nvarchar(value):
+    if value is None:
+        return b"\xFF\xFF"
+    data = str(value).encode("utf-16-le")[:8000]
+    return struct.pack("<H", len(data)) + data
 
 
 def split(tokens):
@@ -69,8 +80,7 @@ def rewrite(tokens):
     while i < len(tokens):
         tok = tokens[i]
         if i + 3 < len(tokens) and tokens[i + 1] == "." and tokens[i + 3] == ".":
-            if name(tok) not in DATABASES:
-                raise sqlite3.OperationalError("Database '%s' does not exist." % name(tok))
+            database(tok)
             i += 4
             continue
         if tok.lower() == "top" and out and out[-1].lower() == "select" and i + 1 < len(tokens):
@@ -93,11 +103,9 @@ def run_batch(sql, state, parameters=None, final=done):
         more = 0x01 if n < len(statements) - 1 or final is not done else 0x00
         try:
             if statement[0].lower() == "use":
-                database = name(statement[1])
-                if database not in DATABASES:
-                    raise sqlite3.OperationalError("Database '%s' does not exist. Make sure that the name is entered correctly." % database)
-                reply += [envchange(1, database.upper(), state["database"]), final(more)]
-                state["database"] = database.upper()
+                used = database(statement[1])
+                reply += [envchange(1, used, state["database"]), final(more)]
+                state["database"] = used
                 continue
             with lock:
                 cursor = db.execute(rewrite(statement), parameters or {})
@@ -108,9 +116,7 @@ def run_batch(sql, state, parameters=None, final=done):
             columns = b"".join(struct.pack("<IH", 0, 1) + b"\xE7" + struct.pack("<H", 8000) + COLLATION + b_varchar(c[0] if c[0].isidentifier() else "")
                                for c in cursor.description)
             reply.append(b"\x81" + struct.pack("<H", len(cursor.description)) + columns)
-            for row in rows:
-                values = [b"\xFF\xFF" if v is None else str(v).encode("utf-16-le")[:8000] for v in row]
-                reply.append(b"\xD1" + b"".join(v if v == b"\xFF\xFF" else struct.pack("<H", len(v)) + v for v in values))
+            reply += [b"\xD1" + b"".join(nvarchar(v) for v in row) for row in rows]
             reply.append(final(0x10 | more, len(rows), 0xC1))
         except sqlite3.Error as e:
             reply += [error(50000, str(e)), final(0x02)]
@@ -140,9 +146,10 @@ def run_rpc(payload, state):
             size = struct.unpack_from("<H", payload, position)[0]
             position += 7
             if size == 0xFFFF:
-                total, data = struct.unpack_from("<Q", payload, position)[0], b""
+                total = struct.unpack_from("<Q", payload, position)[0]
                 position += 8
-                while total != 0xFFFFFFFFFFFFFFFF:
+                data = None if total == 0xFFFFFFFFFFFFFFFF else b""
+                while data is not None:
                     chunk = struct.unpack_from("<I", payload, position)[0]
                     data += payload[position + 4:position + 4 + chunk]
                     position += 4 + chunk

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using Npgsql;
 using Xunit;
 
@@ -13,18 +12,6 @@ namespace SchemaReplacement_TPP.Tests
         private static string Im1tpp()
         {
             return "Host=localhost;Username=postgres;Database=im1tpp;Password=" + Private.Get(new SchemaReplacement(), "pgPassword");
-        }
-
-        private static void StorePassword(string value)
-        {
-            using (var connection = new SqlConnection("Server=.\\EvmeriaMed;Database=EDTV2;User Id=sa;Password=; "))
-            {
-                connection.Open();
-                var command = new SqlCommand("update SourceConfiguration set Value = @value where Name = @name", connection);
-                command.Parameters.AddWithValue("@value", value);
-                command.Parameters.AddWithValue("@name", "BULKLOADDATABASEPASSWORD");
-                command.ExecuteNonQuery();
-            }
         }
 
         [Fact]
@@ -56,12 +43,12 @@ namespace SchemaReplacement_TPP.Tests
         public void A_wrong_stored_password_fails_the_schema_replacement()
         {
             string stored = (string)Private.Get(new SchemaReplacement(), "BULKLOADDATABASEPASSWORD");
-            StorePassword("not-the-password");
+            SqlServerTests.Update("Value", "not-the-password", "BULKLOADDATABASEPASSWORD");
             try
             {
                 Private.Call(form, "runPostGresSchemaFile");
             }
-            finally { StorePassword(stored); }
+            finally { SqlServerTests.Update("Value", stored, "BULKLOADDATABASEPASSWORD"); }
             Assert.Contains("pgSQL: ERROR C:\\Program Files (x86)\\Selvoto\\EDT\\IM1\\TPPConfigurationScripts\\20180809_TPP_schema.sql 28P01: password authentication failed", Private.Log(form));
             Assert.False((bool)Private.Get(form, "Result"));
         }

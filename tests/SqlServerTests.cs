@@ -29,14 +29,15 @@ namespace SchemaReplacement_TPP.Tests
             return rows;
         }
 
-        private static void Rename(string from, string to)
+        // Sets one column of the SourceConfiguration entry of that name in the stand-in.
+        internal static void Update(string column, string value, string name)
         {
             using (var connection = new SqlConnection(SaConnection))
             {
                 connection.Open();
-                var command = new SqlCommand("update SourceConfiguration set Name = @to where Name = @from", connection);
-                command.Parameters.AddWithValue("@to", to);
-                command.Parameters.AddWithValue("@from", from);
+                var command = new SqlCommand("update SourceConfiguration set " + column + " = @value where Name = @name", connection);
+                command.Parameters.AddWithValue("@value", value);
+                command.Parameters.AddWithValue("@name", name);
                 command.ExecuteNonQuery();
             }
         }
@@ -71,12 +72,12 @@ namespace SchemaReplacement_TPP.Tests
         {
             object stored = Table("SourceConfiguration").Find(row => row[0].ToString() == "BULKLOADDATABASEPASSWORD")[1];
             Assert.Equal(stored, Private.Get(form, "BULKLOADDATABASEPASSWORD"));
-            Rename("BULKLOADDATABASEPASSWORD", "BULKLOADDATABASEPASSWORDPOSTGRES");
+            Update("Name", "BULKLOADDATABASEPASSWORDPOSTGRES", "BULKLOADDATABASEPASSWORD");
             try
             {
                 Assert.Equal(stored, Private.Get(new SchemaReplacement(), "BULKLOADDATABASEPASSWORD"));
             }
-            finally { Rename("BULKLOADDATABASEPASSWORDPOSTGRES", "BULKLOADDATABASEPASSWORD"); }
+            finally { Update("Name", "BULKLOADDATABASEPASSWORD", "BULKLOADDATABASEPASSWORDPOSTGRES"); }
         }
 
         [Fact]
