@@ -1319,7 +1319,7 @@ namespace SchemaReplacement_TPP
             {
                 if (ee.Message.Contains("42P07: relation") || ee.Message.Contains("already exists"))
                 {
-                    Logging("pgSQL", "Warning " + filePath + " " + ee.Message, true, true);
+                    Logging("pgSQL", "Warning " + filePath + " " + ee.Message, false, true);
                 }
                 else
                 {
@@ -1386,7 +1386,7 @@ namespace SchemaReplacement_TPP
             {
                 if (ee.Message.Contains("42P07: relation") || ee.Message.Contains("already exists"))
                 {
-                    Logging("pgSQL", "Warning " + filePath + " " + ee.Message, true, true);
+                    Logging("pgSQL", "Warning " + filePath + " " + ee.Message, false, true);
                 }
                 else
                 {

@@ -40,6 +40,26 @@ namespace SchemaReplacement_TPP.Tests
         }
 
         [Fact]
+        public void A_schema_script_stopped_by_an_existing_table_fails_the_run()
+        {
+            Private.Call(new SchemaReplacement(), "runPostGresSchemaFile");
+            using (var connection = new NpgsqlConnection(Im1tpp()))
+            {
+                connection.Open();
+                // search_path puts the postgres role's own schema before public
+                new NpgsqlCommand("create schema postgres; create table postgres.srpatient (rowidentifier bigint); insert into public.srpatient values (1)", connection).ExecuteNonQuery();
+                try
+                {
+                    Private.Call(form, "runPostGresSchemaFile");
+                    Assert.Contains("42P07: relation \"srpatient\" already exists", Private.Log(form));
+                    Assert.Equal(1L, new NpgsqlCommand("select count(*) from public.srpatient", connection).ExecuteScalar());
+                    Assert.False((bool)Private.Get(form, "Result"));
+                }
+                finally { new NpgsqlCommand("drop schema postgres cascade", connection).ExecuteNonQuery(); }
+            }
+        }
+
+        [Fact]
         public void A_wrong_stored_password_fails_the_schema_replacement()
         {
             string stored = (string)Private.Get(new SchemaReplacement(), "BULKLOADDATABASEPASSWORD");
