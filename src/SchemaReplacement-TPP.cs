@@ -121,8 +121,8 @@ namespace SchemaReplacement_TPP
         {
             try
             {
-                IMKeyDeliveryN3.IMKeyDeliveryService wirelessAPServlet = new IMKeyDeliveryN3.IMKeyDeliveryService();
-                string webservicen3result = wirelessAPServlet.ReportInstallResult(NatCode, ClinSysID, InstallerVersion, result, InstallMessage.Trim());
+                IMKeyDeliveryN3.IMKeyDeliveryService keyDeliveryService = new IMKeyDeliveryN3.IMKeyDeliveryService();
+                string webservicen3result = keyDeliveryService.ReportInstallResult(NatCode, ClinSysID, InstallerVersion, result, InstallMessage.Trim());
                 Logging("WebServiceN3 result", webservicen3result, true, false);
                 //close if not in debug/interactive mode
                 if (!showUI)
